@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using CitizenFX.Core;
 using Xunit;
@@ -16,6 +18,10 @@ namespace DrabeVia.License.Tests
     /// </summary>
     internal sealed class TestServer : IDisposable
     {
+        /// <summary>
+        /// Accepts connections and never answers, so that an activation stays pending.
+        /// </summary>
+        private static readonly TcpListener Silent = StartSilent();
         public static readonly string RepoRoot = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "rf-license-tests", Guid.NewGuid().ToString("N"));
         private readonly List<string> _lines = new List<string>();
@@ -24,13 +30,35 @@ namespace DrabeVia.License.Tests
         public TestServer()
         {
             Environment.SetEnvironmentVariable("RF_LICENSE_KEYS", Path.Combine(RepoRoot, "stubs/keys"));
+            SendLicensingTo(((IPEndPoint)Silent.LocalEndpoint).Port);
             string own = Path.Combine(Folder, "resources", "rf-license");
             Directory.CreateDirectory(own);
-            foreach (string file in new[] { "rf-license.net.dll", "Newtonsoft.Json.dll" })
+            foreach (string file in new[] { "rf-license.net.dll", "Newtonsoft.Json.dll", "fxmanifest.lua", "http_bridge.lua" })
             {
                 File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(own, file));
             }
-            File.WriteAllText(Path.Combine(own, "fxmanifest.lua"), "fx_version 'cerulean'\nserver_script 'rf-license.net.dll'\n");
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Sends the licensing API's host to 127.0.0.1:port, as stubs/start.sh does.
+        /// </summary>
+        public static void SendLicensingTo(int port) =>
+            Environment.SetEnvironmentVariable("FXSERVER_HTTP_HOSTS", "drabevia.example=http://127.0.0.1:" + port);
+
+        private static TcpListener StartSilent()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start(100);
+            return listener;
         }
 
         public string Output { get { lock (_lines) { return string.Join("\n", _lines); } } }

@@ -23,6 +23,7 @@ namespace CitizenFX.Core
 
         internal readonly Dictionary<string, string> Convars = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         internal readonly List<Resource> Resources = new List<Resource>();
+        internal readonly Dictionary<string, Tuple<Resource, Closure>> Commands = new Dictionary<string, Tuple<Resource, Closure>>(StringComparer.OrdinalIgnoreCase);
         internal Resource Current;
         private readonly Action<string> _output;
         private readonly BlockingCollection<Action> _queue = new BlockingCollection<Action>();
@@ -88,6 +89,7 @@ namespace CitizenFX.Core
                         }
                     }
                 }
+                resource.Lua?.Trigger(eventName, args);
             }
         }
 
@@ -139,6 +141,7 @@ namespace CitizenFX.Core
             TriggerEvent("onResourceStop", new object[] { resource.Name });
             resource.State = "stopped";
             resource.Scripts.Clear();
+            resource.Lua = null;
             return true;
         }
 
@@ -151,6 +154,11 @@ namespace CitizenFX.Core
                 {
                     resource.Scripts.Add((BaseScript)Activator.CreateInstance(type));
                 }
+            }
+            else if (script.EndsWith(".lua", StringComparison.OrdinalIgnoreCase))
+            {
+                resource.Lua = resource.Lua ?? new LuaRuntime(this, resource);
+                resource.Lua.Script.DoString(File.ReadAllText(file), null, resource.Name + "/" + script);
             }
         }
 
@@ -182,7 +190,14 @@ namespace CitizenFX.Core
                     Stop(argument);
                     break;
                 default:
-                    Print("No such command " + words[0] + ".");
+                    if (Commands.TryGetValue(words[0], out Tuple<Resource, Closure> command) && command.Item1.State == "started")
+                    {
+                        RunAs(command.Item1, () => command.Item2.Call(0, words.Skip(1).ToArray(), line));
+                    }
+                    else
+                    {
+                        Print("No such command " + words[0] + ".");
+                    }
                     break;
             }
         }
@@ -317,6 +332,7 @@ namespace CitizenFX.Core
         public string State = "stopped";
         public Dictionary<string, List<string>> Metadata = new Dictionary<string, List<string>>();
         public readonly List<BaseScript> Scripts = new List<BaseScript>();
+        public LuaRuntime Lua;
 
         public List<string> Meta(string key) => Metadata.TryGetValue(key, out List<string> values) ? values : new List<string>();
     }
