@@ -104,10 +104,10 @@ namespace DrabeVia.License
         {
             foreach (var stateEntry in _states)
             {
-                ProtectedResourceRuntimeState resource_state;
+                ProtectedResourceRuntimeState resourceState;
                 // Removes the stopped resource from every product that listed it. If it was the
                 // primary, any remaining entry is promoted, in dictionary order.
-                if (stateEntry.Value.Resources.TryRemove(resource, out resource_state))
+                if (stateEntry.Value.Resources.TryRemove(resource, out resourceState))
                 {
                     if (string.Equals(stateEntry.Value.ResourceName, resource, StringComparison.OrdinalIgnoreCase))
                     {
@@ -362,8 +362,8 @@ namespace DrabeVia.License
             {
                 return "";
             }
-            ProtectedResourceRuntimeState resource_state;
-            if (!state.Resources.TryGetValue(resourceName.Trim(), out resource_state))
+            ProtectedResourceRuntimeState resourceState;
+            if (!state.Resources.TryGetValue(resourceName.Trim(), out resourceState))
             {
                 PrintError("Blocked protected payload for " + product + ": resource '" + resourceName + "' has not registered a validated protected component.");
                 return "";
@@ -371,40 +371,40 @@ namespace DrabeVia.License
             string integrityError;
             // Integrity is rechecked on every load. A failure denies the whole product and stops
             // all its resources, not just the caller.
-            if (!ValidateResourceIntegrity(state, resource_state, out integrityError))
+            if (!ValidateResourceIntegrity(state, resourceState, out integrityError))
             {
                 DenyIntegrity(state, integrityError);
                 return "";
             }
             try
             {
-                string sealed_payload = API.LoadResourceFile(resource_state.ResourceName, NormalizeResourcePath(relativePath));
-                if (string.IsNullOrWhiteSpace(sealed_payload))
+                string sealedPayload = API.LoadResourceFile(resourceState.ResourceName, NormalizeResourcePath(relativePath));
+                if (string.IsNullOrWhiteSpace(sealedPayload))
                 {
-                    throw new InvalidOperationException("Protected payload not found: " + resource_state.ResourceName + "/" + relativePath);
+                    throw new InvalidOperationException("Protected payload not found: " + resourceState.ResourceName + "/" + relativePath);
                 }
-                ProtectedPayloadMetadata payloadMetadata = CryptoSupport.InspectPayload(product, sealed_payload);
+                ProtectedPayloadMetadata payloadMetadata = CryptoSupport.InspectPayload(product, sealedPayload);
                 // An RFP2 payload needs an RFP2 resource with the same version, and an RFP2
                 // resource may not load a non-RFP2 payload. An RFP1 resource loading an RFP1
                 // payload passes straight to decryption.
                 if (string.Equals(payloadMetadata.Format, "RFP2", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (!string.Equals(resource_state.ProtectionFormat, "RFP2", StringComparison.OrdinalIgnoreCase) ||
-                        !string.Equals(payloadMetadata.Version, resource_state.InstalledVersion, StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(resourceState.ProtectionFormat, "RFP2", StringComparison.OrdinalIgnoreCase) ||
+                        !string.Equals(payloadMetadata.Version, resourceState.InstalledVersion, StringComparison.OrdinalIgnoreCase))
                     {
                         throw new System.Security.Cryptography.CryptographicException("Protected payload runtime binding failed.");
                     }
                 }
-                else if (string.Equals(resource_state.ProtectionFormat, "RFP2", StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(resourceState.ProtectionFormat, "RFP2", StringComparison.OrdinalIgnoreCase))
                 {
                     throw new System.Security.Cryptography.CryptographicException("An RFP2 resource attempted to load a legacy payload.");
                 }
                 // Decryption is bound to the product and the version recorded at registration.
-                return CryptoSupport.DecryptPayload(product, resource_state.InstalledVersion, sealed_payload);
+                return CryptoSupport.DecryptPayload(product, resourceState.InstalledVersion, sealedPayload);
             }
             catch (Exception exception)
             {
-                PrintError("Could not load protected payload for " + product + "/" + resource_state.ResourceName + ": " + exception.Message);
+                PrintError("Could not load protected payload for " + product + "/" + resourceState.ResourceName + ": " + exception.Message);
                 return "";
             }
         }
@@ -510,9 +510,9 @@ namespace DrabeVia.License
             }
             string protectedVersion = Metadata(resourceName, "rf_protected_version").Trim();
             if (string.IsNullOrWhiteSpace(protectedVersion)) { error = "The rf_protected_version metadata is missing."; return false; }
-            string sealed_payload = API.LoadResourceFile(resourceName, normalizedPath);
-            if (string.IsNullOrWhiteSpace(sealed_payload)) { error = "The authenticated primary payload was not found: " + normalizedPath; return false; }
-            try { metadata = CryptoSupport.InspectPayload(expectedProduct, sealed_payload); }
+            string sealedPayload = API.LoadResourceFile(resourceName, normalizedPath);
+            if (string.IsNullOrWhiteSpace(sealedPayload)) { error = "The authenticated primary payload was not found: " + normalizedPath; return false; }
+            try { metadata = CryptoSupport.InspectPayload(expectedProduct, sealedPayload); }
             catch (Exception exception) { error = "The authenticated primary payload was rejected: " + exception.Message; return false; }
             if (!string.Equals(metadata.Format, "RFP2", StringComparison.OrdinalIgnoreCase)) { error = "The primary payload is not in the required RFP2 format."; return false; }
             if (!string.Equals(metadata.ProductSlug, expectedProduct, StringComparison.OrdinalIgnoreCase)) { error = "The payload product binding does not match rf_product."; return false; }
